@@ -216,7 +216,6 @@ public sealed class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Add every KML, KMZ and GPX file in this folder (and its subfolders)",
-            UseDescriptionForTitle = true,
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
             AddPaths([dialog.SelectedPath]);
