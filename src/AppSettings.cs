@@ -25,7 +25,8 @@ internal sealed class AppSettings
     /// <returns>the options, both off when nothing was saved yet</returns>
     public static AppSettings Load()
     {
-        var lines = File.Exists(FilePath) ? File.ReadAllLines(FilePath) : [];
+        var path = FilePath;
+        var lines = File.Exists(path) ? File.ReadAllLines(path) : [];
 
         // An option is on only where its line says so, so a missing or unknown line leaves it off.
         return new AppSettings
@@ -40,8 +41,9 @@ internal sealed class AppSettings
     /// </summary>
     public void Save()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllLines(FilePath, [Line(nameof(OpenWhenDone), OpenWhenDone), Line(nameof(JoinTracks), JoinTracks)]);
+        var path = FilePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllLines(path, [Line(nameof(OpenWhenDone), OpenWhenDone), Line(nameof(JoinTracks), JoinTracks)]);
     }
 
     private static string Line(string name, bool value)
