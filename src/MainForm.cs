@@ -342,11 +342,19 @@ public sealed class MainForm : Form
             // GetStartTime runs once per file in list order, so times[i] belongs to items[i] when
             // they are paired below.
             var times = await Task.Run(() => paths.Select(KmlMerger.GetStartTime).ToList());
+            // A merge that started while the time stamps were being read has disabled the list, and
+            // the list stays as it is until that merge ends.
+            if (_busy)
+                return;
+            // Files removed while the time stamps were being read stay out. Files added meanwhile
+            // have no time read, so they stay at the bottom, after the sorted ones.
+            var current = _list.Items.Cast<ListViewItem>().ToList();
             // false sorts before true, so files with a time come first and files without one go to
             // the bottom. OrderBy is stable, so files with equal times, or with none, keep their
             // current relative order.
             var sorted = items
                 .Select((item, index) => (Item: item, Time: times[index]))
+                .Where(x => current.Contains(x.Item))
                 .OrderBy(x => !x.Time.HasValue)
                 .ThenBy(x => x.Time)
                 .ToList();
@@ -359,9 +367,11 @@ public sealed class MainForm : Form
                 item.SubItems[2].Text = time.HasValue ? time.Value.ToLocalTime().ToString("yyyy-MM-dd  HH:mm") : "(no time)";
                 _list.Items.Add(item);
             }
+            foreach (var item in current.Except(items))
+                _list.Items.Add(item);
             _list.EndUpdate();
             UpdateButtons();
-            int noTimes = times.Count(t => t is null);
+            int noTimes = sorted.Count(x => x.Time is null);
             _status.Text = "Sorted by recording time, earliest at the top." + (noTimes > 0 ? $"   {noTimes} file(s) have no time stamps and were put at the bottom." : "");
         }
         finally

@@ -39,7 +39,9 @@ public sealed class MainFormTests : IDisposable
 
     private string[] Names => List.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
 
-    private void Click(string text) => All(_form).OfType<Button>().Single(b => b.Text == text).PerformClick();
+    private Button Button(string text) => All(_form).OfType<Button>().Single(b => b.Text == text);
+
+    private void Click(string text) => Button(text).PerformClick();
 
     private string Write(string relativePath, string content = "<kml/>")
     {
@@ -49,11 +51,13 @@ public sealed class MainFormTests : IDisposable
         return path;
     }
 
+    private object? Call(string method, params object[] arguments) =>
+        typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, arguments);
+
     /// <summary>
     /// The Add files and Add folder dialogs and drag and drop all hand their paths to the private AddPaths
     /// </summary>
-    private void Add(params string[] paths) =>
-        typeof(MainForm).GetMethod("AddPaths", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, [paths]);
+    private void Add(params string[] paths) => Call("AddPaths", [paths]);
 
     private void Select(params int[] indices)
     {
@@ -120,6 +124,54 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(["early.gpx", "late.kml", "none.kml"], Names);
         static string Local(int month) => new DateTime(2024, month, 1, 10, 0, 0, DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd  HH:mm");
         Assert.Equal([Local(1), Local(6), "(no time)"], List.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text));
+    }
+
+    /// <summary>
+    /// Starts the sort that Sort by time's button awaits, does <paramref name="meanwhile"/> while the time stamps
+    /// are read, and pumps the form's message loop, where the sort ends, until it has ended
+    /// </summary>
+    private void SortByTime(Action meanwhile)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            var sort = (Task)Call("SortByTimeAsync")!;
+            meanwhile();
+            var deadline = DateTime.Now.AddSeconds(20);
+            while (!sort.IsCompleted && DateTime.Now < deadline)
+                Application.DoEvents();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    [Fact]
+    public void SortByTimeKeepsChangesMadeWhileItReadsAndLeavesAMergeThatStartedAlone()
+    {
+        const string early = "<kml><Placemark><TimeStamp><when>2024-01-01T10:00:00Z</when></TimeStamp></Placemark></kml>";
+        // Reading this one outlasts the start of the sort, so the sort ends on the message loop after meanwhile.
+        var none = "<kml>" + string.Concat(Enumerable.Repeat("<Placemark><name>a</name></Placemark>", 50000)) + "</kml>";
+        Add(Write("none.kml", none), Write("early.kml", early), Write("gone.kml"));
+
+        SortByTime(() =>
+        {
+            Select(2);
+            Click("Remove");
+            Add(Write("added.kml"));
+        });
+        Assert.Equal(["early.kml", "none.kml", "added.kml"], Names);
+        Assert.EndsWith("   1 file(s) have no time stamps and were put at the bottom.", Status);
+
+        Select(0);
+        Click("Move down");
+        // MergeClicked calls SetBusy(true, file count) once its save dialog closes.
+        SortByTime(() => Call("SetBusy", true, 3));
+        Assert.Equal(["none.kml", "early.kml", "added.kml"], Names);
+        Assert.False(Button("Merging...").Enabled);
+        Assert.Contains("Merging...", Status);
     }
 
     [Fact]
