@@ -55,6 +55,28 @@ public sealed class MainFormTests : IDisposable
         typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, arguments);
 
     /// <summary>
+    /// Runs <paramref name="start"/> under the form's synchronization context and pumps messages until
+    /// <paramref name="done"/>, because the sort ends on the form's message loop, which only runs while messages
+    /// are pumped
+    /// </summary>
+    private static void PumpUntil(Action start, Func<bool> done)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            start();
+            var deadline = DateTime.Now.AddSeconds(20);
+            while (!done() && DateTime.Now < deadline)
+                Application.DoEvents();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    /// <summary>
     /// The Add files and Add folder dialogs and drag and drop all hand their paths to the private AddPaths
     /// </summary>
     private void Add(params string[] paths) => Call("AddPaths", [paths]);
@@ -106,20 +128,7 @@ public sealed class MainFormTests : IDisposable
         Add(Write("none.kml"),
             Write("late.kml", "<kml><Placemark><TimeStamp><when>2024-06-01T10:00:00Z</when></TimeStamp></Placemark></kml>"),
             Write("early.gpx", "<gpx><trk><trkseg><trkpt lat='1' lon='2'><time>2024-01-01T10:00:00Z</time></trkpt></trkseg></trk></gpx>"));
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
-        {
-            Click("Sort by time");
-            // The sort ends on the form's message loop, which only runs while messages are pumped.
-            var deadline = DateTime.Now.AddSeconds(20);
-            while (!Status.StartsWith("Sorted") && DateTime.Now < deadline)
-                Application.DoEvents();
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(previous);
-        }
+        PumpUntil(() => Click("Sort by time"), () => Status.StartsWith("Sorted"));
 
         Assert.Equal(["early.gpx", "late.kml", "none.kml"], Names);
         static string Local(int month) => new DateTime(2024, month, 1, 10, 0, 0, DateTimeKind.Utc).ToLocalTime().ToString("yyyy-MM-dd  HH:mm");
@@ -128,24 +137,16 @@ public sealed class MainFormTests : IDisposable
 
     /// <summary>
     /// Starts the sort that Sort by time's button awaits, does <paramref name="meanwhile"/> while the time stamps
-    /// are read, and pumps the form's message loop, where the sort ends, until it has ended
+    /// are read, and waits until the sort has ended
     /// </summary>
     private void SortByTime(Action meanwhile)
     {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
+        Task? sort = null;
+        PumpUntil(() =>
         {
-            var sort = (Task)Call("SortByTimeAsync")!;
+            sort = (Task)Call("SortByTimeAsync")!;
             meanwhile();
-            var deadline = DateTime.Now.AddSeconds(20);
-            while (!sort.IsCompleted && DateTime.Now < deadline)
-                Application.DoEvents();
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(previous);
-        }
+        }, () => sort!.IsCompleted);
     }
 
     [Fact]
